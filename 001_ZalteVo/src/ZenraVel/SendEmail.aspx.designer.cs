@@ -1,0 +1,6 @@
+namespace ZenraVel {
+    
+    
+    public partial class SendEmail {
+    }
+}
