@@ -62,7 +62,7 @@ namespace ZalteVo
 
                 // Add headers to this log file.
                 var headers = L150_GetLogHeaders(this.L100_GetProductName(), this.L110_GetProductVersion(), this.L120_IsServiceCode());
-                File.WriteAllLines(this.File.ToUpper(), headers);
+                System.IO.File.WriteAllLines(this.File.ToUpper(), headers);
             }
 
             // Prepare the file for logging
