@@ -40,7 +40,7 @@ EOF
 fastcgi-mono-server4 --applications=/ZenraVel:"$src/ZenraVel",/ZalteVo:"$src/ZalteVo" \
     --socket=tcp:127.0.0.1:$fastcgi_port > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/pids"
-nginx -p "$run" -c "$run/nginx.conf" &
+nginx -p "$run" -c "$run/nginx.conf" > "$run/nginx.log" 2>&1 &
 echo $! >> "$run/pids"
 
 for i in $(seq 100); do
