@@ -16,8 +16,8 @@ namespace Backend.Tests
         [Fact]
         public void SendEmailPageAnswersFalseAndLogsTheLicenceRefusal()
         {
-            var ZenraVel = Path.Combine(Programs.Root, "001_ZalteVo", "src", "ZenraVel");
-            var logFile = XDocument.Load(Path.Combine(ZenraVel, "Web.config")).Descendants("file").Single().Attribute("value").Value;
+            var zenraVel = Path.Combine(Programs.Root, "001_ZalteVo", "src", "ZenraVel");
+            var logFile = XDocument.Load(Path.Combine(zenraVel, "Web.config")).Descendants("file").Single().Attribute("value").Value;
             var attachment = Path.GetTempFileName();
             EmailSettings.Write(File.ReadAllText(Path.Combine(Programs.Root, "001_ZalteVo", "src", "ZalteVo", "EMAIL", "SMTP_CONFIG.TXT")));
             if (File.Exists(logFile))
