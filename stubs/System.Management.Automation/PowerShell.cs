@@ -1,7 +1,6 @@
 // Stand-in for the Windows PowerShell engine: see PowerShellProcess.cs. Only the members that UserRunas calls.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Management.Automation.Runspaces;
 using System.Threading.Tasks;
 
@@ -105,7 +104,7 @@ namespace System.Management.Automation
 
         private void Run(Action<PSObject> output)
         {
-            var reason = process.Run(commands.ToList(), output, Streams.Error.Add);
+            var reason = process.Run(commands, output, Streams.Error.Add);
             SetState(process.Stopped ? PSInvocationState.Stopped : reason == null ? PSInvocationState.Completed : PSInvocationState.Failed, reason);
         }
 

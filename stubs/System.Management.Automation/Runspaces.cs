@@ -1,6 +1,5 @@
 // Stand-in for the Windows PowerShell engine: see PowerShellProcess.cs. Only the members that UserRunas calls.
 using System.Collections.ObjectModel;
-using System.Linq;
 using System.Threading;
 
 namespace System.Management.Automation.Runspaces
@@ -143,7 +142,7 @@ namespace System.Management.Automation.Runspaces
 
         private void Run()
         {
-            var reason = process.Run(Commands.ToList(), Output.Add, record => Error.Add(record));
+            var reason = process.Run(Commands, Output.Add, record => Error.Add(record));
             SetState(process.Stopped ? PipelineState.Stopped : reason == null ? PipelineState.Completed : PipelineState.Failed, reason);
         }
 
