@@ -53,8 +53,7 @@ namespace Backend.Tests
         [Fact]
         public void PowershellRunasSourceRunsAScriptOnce()
         {
-            var script = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps1");
-            File.WriteAllText(script, "\"run by powershell_runas_source\"");
+            var script = Programs.Script("\"run by powershell_runas_source\"");
             var output = Console(() => new runas003::UserRunas.CUserRunasPSPowerShell("DOMAIN\\user", "secret", script, false));
             Assert.Single(Regex.Matches(output, "run by powershell_runas_source"));
         }

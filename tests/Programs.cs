@@ -16,6 +16,14 @@ namespace Backend.Tests
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         }
 
+        /// <returns>The path of a new PowerShell script file</returns>
+        public static string Script(string contents)
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps1");
+            File.WriteAllText(file, contents);
+            return file;
+        }
+
         /// <returns>What the program printed, output then errors</returns>
         public static string Run(string fileName, string arguments)
         {

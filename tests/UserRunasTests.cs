@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -12,13 +11,6 @@ namespace Backend.Tests
     /// </summary>
     public class UserRunasTests
     {
-        private static string Script(string contents)
-        {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ps1");
-            File.WriteAllText(file, contents);
-            return file;
-        }
-
         private static string UserRunas(string arguments)
         {
             return Programs.Run("mono", Programs.Exe("UserRunas.exe") + " " + arguments);
@@ -31,7 +23,7 @@ namespace Backend.Tests
         [InlineData("-PSV2 true -Timeout 9999", "")]
         public void RunProgramRunsTheScriptThroughTheClassItPicks(string options, string runner)
         {
-            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Script("\"ran in $($PSVersionTable.PSEdition)\"")} -Debug {options}");
+            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Programs.Script("\"ran in $($PSVersionTable.PSEdition)\"")} -Debug {options}");
             Assert.Contains("ran in Core", output);
             var runners = Regex.Matches(output, @"INFO : (CUserRunas\w+)\(\)").Cast<Match>().Select(match => match.Groups[1].Value);
             Assert.Equal(runner, string.Join(",", runners));
@@ -41,7 +33,7 @@ namespace Backend.Tests
         public void AScriptThatOutlivesTheTimeoutIsStopped()
         {
             var watch = Stopwatch.StartNew();
-            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Script("Start-Sleep 60\n\"finished\"")} -Timeout 2");
+            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Programs.Script("Start-Sleep 60\n\"finished\"")} -Timeout 2");
             Assert.Contains("[REPORT_ERROR] ERROR : Stopping PS Execution, running too long, more than 2 sec.", output);
             Assert.DoesNotContain("finished", output);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
@@ -50,7 +42,7 @@ namespace Backend.Tests
         [Fact]
         public void AnErrorRecordOfTheScriptIsPrinted()
         {
-            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Script("Write-Error \"disk is full\"")} -PSV2 true");
+            var output = UserRunas($"-Username \"DOMAIN\\user\" -Password secret -File:{Programs.Script("Write-Error \"disk is full\"")} -PSV2 true");
             Assert.Contains("[REPORT_ERROR] disk is full", output);
         }
 
@@ -60,7 +52,7 @@ namespace Backend.Tests
         [InlineData("-Username \"DOMAIN\\user\" -Password secret", "File")]
         public void AMissingArgumentPrintsTheHelpAndRunsNothing(string arguments, string missing)
         {
-            var output = UserRunas(string.Format(arguments, Script("\"the script ran\"")));
+            var output = UserRunas(string.Format(arguments, Programs.Script("\"the script ran\"")));
             Assert.Contains($"Parameter -{missing} not defined", output);
             Assert.Contains("-Username \"Domain\\User\" -Password \"password\" -File \"PowerShellScript.ps1\" [-Debug] [-Timeout number]", output);
             Assert.DoesNotContain("the script ran", output);
