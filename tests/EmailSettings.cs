@@ -17,7 +17,7 @@ namespace Backend.Tests
 
         static EmailSettings()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "backend-tests-registry"));
+            Programs.UseTestRegistry();
         }
 
         /// <param name="contents">The contents of SMTP_CONFIG.TXT, or null for no such file</param>

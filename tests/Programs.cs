@@ -16,6 +16,14 @@ namespace Backend.Tests
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         }
 
+        /// <summary>
+        /// Keeps Mono's registry, of the tests and of the programs they run, in a folder of the tests.
+        /// </summary>
+        public static void UseTestRegistry()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "backend-tests-registry"));
+        }
+
         /// <returns>The path of a new PowerShell script file</returns>
         public static string Script(string contents)
         {
