@@ -15,7 +15,7 @@ namespace UserRunas {
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool LogonUser(String lpszUsername, String lpszDomain, String lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
-        public static void BeginImpersonation(String p_user, String p_pwd, WindowsImpersonationContext p_impersonationContext, bool p_isDisplayDebugMessages) {
+        public static void BeginImpersonation(String p_user, String p_pwd, ref WindowsImpersonationContext p_impersonationContext, bool p_isDisplayDebugMessages) {
             IntPtr logonToken = IntPtr.Zero;
             String userName_AD = null;
             String password = null;
@@ -46,7 +46,7 @@ namespace UserRunas {
                 domain = name_pieces[0];
 
                 string userName_SAM = name_pieces[1];
-                EndImpersonation(p_impersonationContext);
+                EndImpersonation(ref p_impersonationContext);
 
                 if (p_isDisplayDebugMessages)
                     Console.WriteLine(string.Format("{0} INFO : User Before Impersonation : {1}", "[REPORT_ERROR]", WindowsIdentity.GetCurrent().Name));
@@ -69,7 +69,7 @@ namespace UserRunas {
         }
 
 
-        public static void EndImpersonation(WindowsImpersonationContext p_impersonationContext) {
+        public static void EndImpersonation(ref WindowsImpersonationContext p_impersonationContext) {
             if (p_impersonationContext != null) {
                 try {
                     p_impersonationContext.Undo();
@@ -148,13 +148,13 @@ namespace UserRunas {
 
                 psVersion1 = (string)Registry.GetValue(String.Format("{0}\\{1}", "HKEY_LOCAL_MACHINE", "Software\\Microsoft\\PowerShell\\1\\PowerShellEngine"), "PowerShellVersion", "0");
                 if (psVersion1 != null)
-                    psVersion = Single.Parse(psVersion1, NumberStyles.AllowDecimalPoint);
+                    psVersion = Single.Parse(psVersion1, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
 
                 psVersion3 = (string)Registry.GetValue(String.Format("{0}\\{1}", "HKEY_LOCAL_MACHINE", "Software\\Microsoft\\PowerShell\\3\\PowerShellEngine"), "PowerShellVersion", "0");
                 if (psVersion3 != null) {
                     pointIndex0 = psVersion3.IndexOf('.');
                     pointIndex1 = psVersion3.IndexOf('.', pointIndex0 + 1);
-                    psVersion = Single.Parse(psVersion3.Substring(0, pointIndex1), System.Globalization.NumberStyles.AllowDecimalPoint);
+                    psVersion = Single.Parse(psVersion3.Substring(0, pointIndex1), System.Globalization.NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
                 }
             } catch (Exception e) {
                 Console.WriteLine(string.Format("{0} ERROR : {1}", "[REPORT_ERROR]", e.ToString()));

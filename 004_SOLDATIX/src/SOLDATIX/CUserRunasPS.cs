@@ -38,7 +38,7 @@ namespace UserRunas {
 
             RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
             // Impersonation
-            CFunctions.BeginImpersonation(p_user, p_password, _impersonationContext, p_DisplayDebugMessages);
+            CFunctions.BeginImpersonation(p_user, p_password, ref _impersonationContext, p_DisplayDebugMessages);
             using (_thisRunspace = RunspaceFactory.CreateRunspace(runspaceConfiguration)) {
                 try {
                     _thisRunspace.Open();
@@ -68,7 +68,7 @@ namespace UserRunas {
                     Console.Write(string.Format("{0} ERROR : {1}", "[REPORT_ERROR]", e.ToString()));
                 } finally {
                     _thisRunspace.Close();
-                    CFunctions.EndImpersonation(_impersonationContext);
+                    CFunctions.EndImpersonation(ref _impersonationContext);
                 }
             }
         }

@@ -46,7 +46,7 @@ namespace UserRunas {
 
             RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
             // Impersonation
-            CFunctions.BeginImpersonation(p_user, p_password, _impersonationContext, p_DisplayDebugMessages);
+            CFunctions.BeginImpersonation(p_user, p_password, ref _impersonationContext, p_DisplayDebugMessages);
             using (_thisRunspace = RunspaceFactory.CreateRunspace(runspaceConfiguration)) 
             {
                 try {
@@ -81,7 +81,7 @@ namespace UserRunas {
                 } finally {
                     _thisRunspace.Close();
                     _thisRunspace.Dispose();
-                    CFunctions.EndImpersonation(_impersonationContext);
+                    CFunctions.EndImpersonation(ref _impersonationContext);
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace UserRunas {
             if (_isDisplayDebugMessages)
                 Console.WriteLine(string.Format("{0} INFO : Username: {1}", "[REPORT_ERROR]", p_user));
             // Impersonation
-            CFunctions.BeginImpersonation(p_user, p_password, _impersonationContext, _isDisplayDebugMessages);
+            CFunctions.BeginImpersonation(p_user, p_password, ref _impersonationContext, _isDisplayDebugMessages);
             // Get PowerShell Script content from PS file
             psScriptFileContent = CFunctions.GetFileContent(p_PSScriptPath);
             using (PowerShell ps = PowerShell.Create()) {
@@ -43,7 +43,7 @@ namespace UserRunas {
                 }
                 ps.Dispose();
             }
-            CFunctions.EndImpersonation(_impersonationContext);
+            CFunctions.EndImpersonation(ref _impersonationContext);
         }
     }
 }

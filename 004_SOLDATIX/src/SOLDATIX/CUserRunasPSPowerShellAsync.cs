@@ -31,6 +31,8 @@ namespace UserRunas {
                 Console.WriteLine(string.Format("{0} ERROR : Content of file '{1}' is empty", "[REPORT_ERROR]", p_PSScriptPath));
                 return;
             }
+            // Impersonation
+            CFunctions.BeginImpersonation(p_user, p_password, ref _impersonationContext, _isDisplayDebugMessages);
             using (PowerShell ps = PowerShell.Create()) {
                 CFunctions.SetupExecutionPolicy(ps.Runspace, _isDisplayDebugMessages);
 
@@ -51,7 +53,7 @@ namespace UserRunas {
                     if (async.IsCompleted)
                         break;
                     if (ps.InvocationStateInfo.State != PSInvocationState.Running) {
-                        return;
+                        break;
                     }
                     // Pause the current thread to allow the Windows PowerShell pipeline to run.
                     System.Threading.Thread.Sleep(100);
@@ -65,6 +67,7 @@ namespace UserRunas {
                     }
                 }
             }
+            CFunctions.EndImpersonation(ref _impersonationContext);
         }
 
         private void Error_DataAdded(Object sender, DataAddedEventArgs e) {
@@ -105,6 +108,7 @@ namespace UserRunas {
                     if (_isDisplayDebugMessages)
                         Console.WriteLine(string.Format("{0} INFO : Processing Failed"
                             , "[REPORT_ERROR]"));
+                    Console.WriteLine(string.Format("{0} ERROR : {1}", "[REPORT_ERROR]", e.InvocationStateInfo.Reason.Message));
                     break;
             }
         }

@@ -114,7 +114,7 @@ namespace UserRunas
 						if ((timeout > 0) && (timeout < 9999))
 						{
 							if (bPsV2)
-								m_UserRunasPS = new CUserRunasPS(m_Username, m_Password, m_Filepath, bDisplayDebugMessages);
+								m_UserRunasPSPowerShellAsync = new CUserRunasPSPowerShellAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, timeout);
 							else
 								m_UserRunasPSAsync = new CUserRunasPSAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, timeout);
 						}

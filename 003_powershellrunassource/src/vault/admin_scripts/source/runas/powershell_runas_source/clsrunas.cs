@@ -48,7 +48,7 @@ namespace UserRunas
 
             // SECURITY : start run as current user
             // we did not do this in a function as we might loose security context for the whole program
-            CFunctions.BeginImpersonation(p_user, p_password, _impersonationContext, _isDisplayDebugMessages);
+            CFunctions.BeginImpersonation(p_user, p_password, ref _impersonationContext, _isDisplayDebugMessages);
             
             // read input file
             l_PSScriptContent = CFunctions.GetFileContent(p_PSScriptPath);
@@ -84,7 +84,7 @@ namespace UserRunas
             }
 
             // end impersonation and revent back to original account(stored in _impersonationContext)
-            CFunctions.EndImpersonation(_impersonationContext);
+            CFunctions.EndImpersonation(ref _impersonationContext);
         }
     }
 
