@@ -2,7 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Layout;
+using ZalteVo.Logic;
 using Xunit;
 
 namespace Backend.Tests
@@ -54,6 +60,32 @@ namespace Backend.Tests
             {
                 Programs.Run("bash", web + " stop");
             }
+        }
+
+        [Fact]
+        public void ALogFileNamedByDateBeginsWithTheProductHeaderOnce()
+        {
+            var folder = "/VAR/LOG/PELVATRA/DATED";
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            for (var start = 0; start < 2; start++)
+            {
+                var appender = new LogRollingFileAppender
+                {
+                    File = folder + "/ZENRAVEL", StaticLogFileName = false, RollingStyle = RollingFileAppender.RollingMode.Date,
+                    DatePattern = "'_'yyyyMMdd'.LOG'", Layout = new PatternLayout("%message%newline"),
+                };
+                appender.ActivateOptions();
+                var repository = LogManager.CreateRepository(Guid.NewGuid().ToString());
+                BasicConfigurator.Configure(repository, appender);
+                LogManager.GetLogger(repository.Name, "ErrorLog").Info("logged at a start");
+                repository.Shutdown();
+            }
+            var log = File.ReadAllText(Assert.Single(Directory.GetFiles(folder)));
+            Assert.StartsWith("ABK935_VALNEVO_MAINTENANCE_WEB_API# 1902-A Log File", log);
+            Assert.Equal(2, Regex.Matches(log, "logged at a start").Count);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace ZalteVo
         protected override void OpenFile(string fileName, bool append)
         {
             // Initialization
-            var fileInfo = new FileInfo(fileName);
+            var fileInfo = new FileInfo(GetNextOutputFileName(fileName)); // The file that the base class opens
             
             fileName = fileName.ToUpper(); // Ensure we are using upper case
 
@@ -62,7 +62,7 @@ namespace ZalteVo
 
                 // Add headers to this log file.
                 var headers = L150_GetLogHeaders(this.L100_GetProductName(), this.L110_GetProductVersion(), this.L120_IsServiceCode());
-                System.IO.File.WriteAllLines(this.File.ToUpper(), headers);
+                System.IO.File.WriteAllLines(GetNextOutputFileName(fileName), headers);
             }
 
             // Prepare the file for logging
