@@ -24,6 +24,12 @@ namespace ZenraVel
         {
             EmailValues objEmailValues = new EmailValues();
             // ---------------------------------------------------------------------------
+            // Only the programs of this server may send email, and attach its files, through this page
+            if (!Request.IsLocal)
+            {
+                Response.StatusCode = 403;
+                return;
+            }
             try
             {
                 // Get TO variable
