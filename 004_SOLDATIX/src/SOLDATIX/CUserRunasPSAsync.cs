@@ -18,11 +18,11 @@ namespace UserRunas {
         public CUserRunasPSAsync() { }
 
         public CUserRunasPSAsync(String p_user, String p_password, String p_PSScriptPath) {
-            Execute(p_user, p_password, p_PSScriptPath, false, 3600);
+            Execute(p_user, p_password, p_PSScriptPath, false, SConstants.PS_REPORT_MAX_TIMEOUT);
         }
 
         public CUserRunasPSAsync(String p_user, String p_password, String p_PSScriptPath, bool p_DisplayDebugMessages) {
-            Execute(p_user, p_password, p_PSScriptPath, p_DisplayDebugMessages, 3600);
+            Execute(p_user, p_password, p_PSScriptPath, p_DisplayDebugMessages, SConstants.PS_REPORT_MAX_TIMEOUT);
         }
 
         public CUserRunasPSAsync(String p_user, String p_password, String p_PSScriptPath, bool p_DisplayDebugMessages, int p_TimeoutSec) {

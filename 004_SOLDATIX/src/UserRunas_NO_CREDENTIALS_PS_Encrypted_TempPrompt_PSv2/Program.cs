@@ -95,9 +95,9 @@ namespace UserRunas
 				if ((m_Timeout == null) || (m_Timeout == "true"))
 				{
 					if (bPsV2)
-						m_UserRunasPSPowerShellAsync = new CUserRunasPSPowerShellAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, (int)SConstants.PS_REPORT_MAX_TIMEOUT);
+						m_UserRunasPSPowerShellAsync = new CUserRunasPSPowerShellAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, SConstants.PS_REPORT_MAX_TIMEOUT);
 					else
-						m_UserRunasPSAsync = new CUserRunasPSAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, (int)SConstants.PS_REPORT_MAX_TIMEOUT);
+						m_UserRunasPSAsync = new CUserRunasPSAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, SConstants.PS_REPORT_MAX_TIMEOUT);
 				}
 				else
 				{
@@ -105,9 +105,9 @@ namespace UserRunas
 					if (!int.TryParse(m_Timeout, out timeout))
 					{
 						if (bPsV2)
-							m_UserRunasPSPowerShellAsync = new CUserRunasPSPowerShellAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, (int)SConstants.PS_REPORT_MAX_TIMEOUT);
+							m_UserRunasPSPowerShellAsync = new CUserRunasPSPowerShellAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, SConstants.PS_REPORT_MAX_TIMEOUT);
 						else
-							m_UserRunasPSAsync = new CUserRunasPSAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, (int)SConstants.PS_REPORT_MAX_TIMEOUT);
+							m_UserRunasPSAsync = new CUserRunasPSAsync(m_Username, m_Password, m_Filepath, bDisplayDebugMessages, SConstants.PS_REPORT_MAX_TIMEOUT);
 					}
 					else
 					{
