@@ -421,7 +421,6 @@ namespace ZalteVo.Logic
                 int I;
             
                 nLen = IN_sEncPassword.Length;
-                nLen = IN_sEncPassword.Length;
 
                 I = 0;
                 while (I < nLen)
