@@ -45,9 +45,9 @@ namespace ZalteVo
         protected override void OpenFile(string fileName, bool append)
         {
             // Initialization
-            var fileInfo = new FileInfo(GetNextOutputFileName(fileName)); // The file that the base class opens
-            
             fileName = fileName.ToUpper(); // Ensure we are using upper case
+
+            var fileInfo = new FileInfo(GetNextOutputFileName(fileName)); // The file that the base class opens
 
             if (!append || !fileInfo.Exists || (0 == fileInfo.Length)) // We are resetting or creating a log file
             {
@@ -62,7 +62,7 @@ namespace ZalteVo
 
                 // Add headers to this log file.
                 var headers = L150_GetLogHeaders(this.L100_GetProductName(), this.L110_GetProductVersion(), this.L120_IsServiceCode());
-                System.IO.File.WriteAllLines(GetNextOutputFileName(fileName), headers);
+                System.IO.File.WriteAllLines(fileInfo.FullName, headers);
             }
 
             // Prepare the file for logging
